@@ -135,7 +135,7 @@ public sealed class TextCleaner
             using var cts = new CancellationTokenSource(Timeout);
             var output = (await engine.CompleteAsync(messages, 1024, cts.Token)).Trim();
             // unwrap if the model quoted its answer
-            if (output.Length > 2 && output.StartsWith('"') && output.EndsWith('"'))
+            if (output.Length >= 2 && output.StartsWith('"') && output.EndsWith('"'))
                 output = output[1..^1];
             // The check runs after trimming and unquoting, so a bare "" pair also counts as empty.
             if (output.Length == 0) return raw;               // empty output: keep the original

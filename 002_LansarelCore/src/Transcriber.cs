@@ -17,7 +17,7 @@ public sealed class Transcriber : IDisposable
 
     public async Task<string> TranscribeAsync(string wavPath, CancellationToken ct = default)
     {
-        await using var stream = File.OpenRead(wavPath);
+        using var stream = File.OpenRead(wavPath);
         return await TranscribeAsync(stream, ct);
     }
 

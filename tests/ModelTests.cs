@@ -1,0 +1,40 @@
+using Lansarel.Core;
+using Xunit;
+
+public class ModelTests
+{
+    [Fact]
+    public void NonSpeechMarkersAreStripped()
+    {
+        Assert.Equal("", NonSpeech.Strip(" [BLANK_AUDIO]"));
+        Assert.Equal("", NonSpeech.Strip("[Music] (upbeat music) [ Silence ] "));
+        Assert.Equal("Hello world.", NonSpeech.Strip(" Hello [Music] world (upbeat music)."));
+    }
+
+    /// <summary>A 16 kHz mono 16-bit WAV with a plain 44-byte header.</summary>
+    internal static MemoryStream Wav(short[] samples)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF".ToCharArray()); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt ".ToCharArray());
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
+        w.Write("data".ToCharArray()); w.Write(samples.Length * 2);
+        foreach (var s in samples) w.Write(s);
+        ms.Position = 0;
+        return ms;
+    }
+
+    [Fact]
+    public async Task SilenceIsNotTranscribed()
+    {
+        using var transcriber = new Transcriber(Path.Combine(Path.GetTempPath(), "no-such-model.bin"));
+        Assert.Equal("", await transcriber.TranscribeAsync(Wav(new short[16000])));
+    }
+
+    [Fact]
+    public async Task AMissingLlmFailsAtTheFirstCompletion()
+    {
+        using var engine = new LlamaEngine(Path.Combine(Path.GetTempPath(), "no-such-model.gguf"));
+        Assert.NotNull(await new TextCleaner(engine).WarmUpAsync());
+    }
+}
