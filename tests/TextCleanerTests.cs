@@ -3,9 +3,6 @@ using Xunit;
 
 public class TextCleanerTests
 {
-    // Cuts the "too slow" case short; read when TextCleaner first loads.
-    static TextCleanerTests() => Environment.SetEnvironmentVariable("LOCALFLOW_TIMEOUT", "1");
-
     const string Raw = "um so I think we should uh move the meeting to thursday at three pm please";
 
     sealed class Engine : ILlmEngine

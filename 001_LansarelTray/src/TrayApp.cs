@@ -346,10 +346,10 @@ public sealed class TrayApp : ApplicationContext
     private ContextMenuStrip BuildMenu()
     {
         var menu = new ContextMenuStrip();
-        // Starts checked no matter what the saved setting is; SetMode keeps the two items
-        // exclusive after a click.
-        var clean = new ToolStripMenuItem("Clean mode") { Checked = true };
-        var concise = new ToolStripMenuItem("Concise mode");
+        // Starts with the saved mode checked; SetMode keeps the two items exclusive after a
+        // click.
+        var clean = new ToolStripMenuItem("Clean mode") { Checked = mode == TextCleaner.Mode.Clean };
+        var concise = new ToolStripMenuItem("Concise mode") { Checked = mode == TextCleaner.Mode.Concise };
         clean.Click += (_, _) => SetMode(TextCleaner.Mode.Clean, clean, concise);
         concise.Click += (_, _) => SetMode(TextCleaner.Mode.Concise, concise, clean);
         menu.Items.Add(clean);
