@@ -24,17 +24,25 @@ public class ModelTests
         return ms;
     }
 
+    /// <summary>The stand-in models that tests/run makes with stubs/make-models.</summary>
+    internal static string StandIn(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "models", name);
+
     [Fact]
-    public async Task SilenceIsNotTranscribed()
+    public async Task TranscriberSkipsSilenceAndRunsTheWhisperModel()
     {
-        using var transcriber = new Transcriber(Path.Combine(Path.GetTempPath(), "no-such-model.bin"));
+        using var transcriber = new Transcriber(StandIn("ggml-base.en.bin"));
         Assert.Equal("", await transcriber.TranscribeAsync(Wav(new short[16000])));
+        var loud = Enumerable.Range(0, 32000).Select(i => (short)(Math.Sin(i / 8.0) * 8000)).ToArray();
+        Assert.NotNull(await transcriber.TranscribeAsync(Wav(loud)));
     }
 
     [Fact]
-    public async Task AMissingLlmFailsAtTheFirstCompletion()
+    public async Task LlmLoadsOnWarmUpAndAMissingOneIsReported()
     {
-        using var engine = new LlamaEngine(Path.Combine(Path.GetTempPath(), "no-such-model.gguf"));
-        Assert.NotNull(await new TextCleaner(engine).WarmUpAsync());
+        using var engine = new LlamaEngine(StandIn("cleanup.gguf"));
+        Assert.Null(await new TextCleaner(engine).WarmUpAsync(new[] { "Lansarel" }, TextCleaner.Mode.Concise));
+
+        using var missing = new LlamaEngine(Path.Combine(Path.GetTempPath(), "no-such-model.gguf"));
+        Assert.IsType<FileNotFoundException>(await new TextCleaner(missing).WarmUpAsync());
     }
 }
