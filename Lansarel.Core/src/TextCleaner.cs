@@ -112,9 +112,8 @@ public sealed class TextCleaner
         // Any exception is caught and returned, so warm-up can never take the app down.
         try
         {
-            var m = BuildMessages("warm up", preserving, mode);
             // One token is enough to load the model and run the prompt; the output is discarded.
-            await engine.CompleteAsync(m, 1, CancellationToken.None);
+            await engine.CompleteAsync(BuildMessages("warm up", preserving, mode), 1, CancellationToken.None);
             return null;
         }
         catch (Exception ex) { Debug(ex); return ex; }

@@ -56,8 +56,7 @@ public sealed class TrayApp : ApplicationContext
 
         // GetHicon creates a native handle, and Icon.FromHandle does not take ownership of it.
         // Only three icons are built per process.
-        var hicon = bmp.GetHicon();
-        return Icon.FromHandle(hicon);
+        return Icon.FromHandle(bmp.GetHicon());
     }
 
     public TrayApp()
@@ -259,8 +258,7 @@ public sealed class TrayApp : ApplicationContext
 
                 var sw = Stopwatch.StartNew();
                 var raw = await transcriber.TranscribeAsync(wav);
-                var rawSec = sw.Elapsed.TotalSeconds;
-                Log.Write($"raw ({rawSec:F2}s, {held}ms, peak {peak}): {raw}");
+                Log.Write($"raw ({sw.Elapsed.TotalSeconds:F2}s, {held}ms, peak {peak}): {raw}");
                 // An empty transcript ends the take without a paste; the finally block still
                 // resets the busy state and icon.
                 if (raw.Length == 0)
